@@ -22,6 +22,10 @@ namespace arduinowebusb_wpf
         /// cleared, in pop_sendbuff.
         /// </summary>
         public List<string> sendstr = new List<string>();
+        /// <summary>
+        /// Guards sendstr between the page's thread and the serial thread.
+        /// </summary>
+        private readonly object sendlock = new object();
 
         /// <summary>
         /// Set by the page and read by the serial thread; it holds at most one pending toggle, so
@@ -129,7 +133,10 @@ namespace arduinowebusb_wpf
         /// <param name="send"></param>
         public void send(string send)
         {
-            sendstr.Add(send);
+            lock (sendlock)
+            {
+                sendstr.Add(send);
+            }
         }
 
         /// <summary>
@@ -140,10 +147,13 @@ namespace arduinowebusb_wpf
         {
             // Takes a snapshot and starts a new list, so later sends go to the next batch rather
             // than this one.
-            var strs = sendstr.ToArray();
-            sendstr = new List<string>();
+            lock (sendlock)
+            {
+                var strs = sendstr.ToArray();
+                sendstr = new List<string>();
 
-            return strs;
+                return strs;
+            }
         }
 
         /// <summary>

@@ -348,11 +348,11 @@ namespace arduinowebusb_wpf
                         //COM番号が取得できたら
                         if (!String.IsNullOrEmpty(selComPort))
                         {
-                            //デバイスID のための場所確保
-                            IntPtr devHandle = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(Int32)));
+                            //デバイスID（_webusb_Openが設定する）
+                            IntPtr devHandle = IntPtr.Zero;
+                            //返答バッファ（通信終了時に解放）
+                            IntPtr rlen = IntPtr.Zero;
 
-                            // devHandle is overwritten by _webusb_Open, so the block allocated
-                            // just before it is not the one passed to Close.
                             try
                             {
                                 //送信コマンドリストインスタンス作成
@@ -361,9 +361,12 @@ namespace arduinowebusb_wpf
                                 //ロボットに接続します...と表示
                                 appendLogLine("ロボットに接続します...");
                                 //ポートをオープン
-                                _webusb_Open(out devHandle, (uint)target_port);
-                                // The return value of _webusb_Open is not checked, so this message
-                                // is logged whether the open succeeded or not.
+                                if (_webusb_Open(out devHandle, (uint)target_port) == 0)
+                                {
+                                    //オープン失敗だったら、クローズせずに通信終了
+                                    devHandle = IntPtr.Zero;
+                                    throw new IOException("ポートをオープンできません。");
+                                }
                                 appendLogLine("ロボットに接続しました。");
                                 //接続成功だったら、ボタンの文字列を「切断」に変更する
                                 this.Dispatcher.Invoke(() =>
@@ -372,7 +375,7 @@ namespace arduinowebusb_wpf
                                 });
 
                                 //返答バッファ確保
-                                IntPtr rlen = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(Int32)));
+                                rlen = Marshal.AllocCoTaskMem(Marshal.SizeOf(typeof(Int32)));
 
                                 //切断ボタンまでループ
                                 while (!threadExit && _comm == true)
@@ -449,8 +452,13 @@ namespace arduinowebusb_wpf
                                 appendLogLine("通信に失敗しました:" + e.Message);
                                 Console.WriteLine(e.Message);
                                 //デバイスをクローズ
-                                _webusb_Close(devHandle);
+                                if (devHandle != IntPtr.Zero)
+                                {
+                                    _webusb_Close(devHandle);
+                                }
                             }
+                            //返答バッファ解放
+                            Marshal.FreeCoTaskMem(rlen);
                             // The comm setter below notifies bindings from this worker thread.
                             appendLogLine("通信を終了します。");
                         }

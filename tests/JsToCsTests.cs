@@ -1,4 +1,7 @@
 using arduinowebusb_wpf;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace tests
@@ -16,6 +19,27 @@ namespace tests
 
             Assert.Equal(new[] { "a", "b" }, js.pop_sendbuff());
             Assert.Empty(js.pop_sendbuff());
+        }
+
+        [Fact]
+        public void CommandsSentWhileDrainingAreNotLost()
+        {
+            var js = new JsToCs();
+            var popped = new List<string>();
+            var page = Task.Run(() =>
+            {
+                for (int i = 0; i < 100000; i++)
+                {
+                    js.send(i.ToString());
+                }
+            });
+            while (!page.IsCompleted)
+            {
+                popped.AddRange(js.pop_sendbuff());
+            }
+            popped.AddRange(js.pop_sendbuff());
+
+            Assert.Equal(Enumerable.Range(0, 100000).Select(i => i.ToString()), popped);
         }
 
         [Fact]
