@@ -102,21 +102,21 @@ namespace arduinowebusb_wpf
         {
             // An empty string is returned when the user cancels the dialog.
             string xml = "";
-            OpenFileDialog saveDlg = new OpenFileDialog();
-            saveDlg.FilterIndex = 1;
-            saveDlg.Filter = "xml ファイル(.xml)|*.xml";
+            OpenFileDialog openDlg = new OpenFileDialog();
+            openDlg.FilterIndex = 1;
+            openDlg.Filter = "xml ファイル(.xml)|*.xml";
 
             if (fpath.Length>0)
             {
-                saveDlg.FileName = Path.GetFileName(fpath);
-                saveDlg.InitialDirectory = Path.GetDirectoryName(fpath);
+                openDlg.FileName = Path.GetFileName(fpath);
+                openDlg.InitialDirectory = Path.GetDirectoryName(fpath);
             }
 
             //　ダイアログを表示する
-            if (saveDlg.ShowDialog() == true)
+            if (openDlg.ShowDialog() == true)
             {
-                fpath = saveDlg.FileName;
-                using (Stream stream = saveDlg.OpenFile())
+                fpath = openDlg.FileName;
+                using (Stream stream = openDlg.OpenFile())
                 {
                     // The reader detects a byte order mark and otherwise uses its default
                     // encoding.
